@@ -13,19 +13,19 @@ public static class CategoryInfo
             or SensitiveCategory.StructuralGridBodyContent
             or SensitiveCategory.Unknown;
 
-    /// <summary>Default "intrinseco" dell'app: Redact per Password e per le categorie speciali; le altre categorie non ne hanno.</summary>
+    /// <summary>Default "intrinseco" dell'app: Redact per Password, Health e le categorie speciali; le altre categorie non ne hanno.</summary>
     public static AnonymizationAction? BuiltInDefaultAction(SensitiveCategory category)
         => IsSpecialCategory(category) ? AnonymizationAction.Redact
-         : category == SensitiveCategory.Password ? AnonymizationAction.Redact
+         : category is SensitiveCategory.Password or SensitiveCategory.Health ? AnonymizationAction.Redact
          : null;
 
     /// <summary>
     /// Enum.TryParse also accepts numeric strings, including numbers not defined in the enum. On
-    /// failure the out value is not guaranteed to stay Unknown.
+    /// failure the out value is None, which path rules read as "no category given".
     /// </summary>
     public static bool TryParse(string? value, out SensitiveCategory category)
     {
-        category = SensitiveCategory.Unknown;
+        category = SensitiveCategory.None;
         return !string.IsNullOrWhiteSpace(value)
             && Enum.TryParse(value.Trim(), ignoreCase: true, out category);
     }

@@ -45,7 +45,7 @@ public sealed class JsonPathPattern
     /// Bad syntax never throws here: the result carries UnsupportedReason and Matches always
     /// returns false for it. A null path is treated as empty.
     /// </summary>
-    public static JsonPathPattern Parse(string path, bool normalizeNames)
+    public static JsonPathPattern Parse(string path, bool normalizeNames = true)
     {
         var original = (path ?? string.Empty).Trim();
 

@@ -5,7 +5,7 @@ namespace XmlAnonymizer.Core;
 /// un indice numerico di array. <c>righe[2]</c> → <c>Name = "righe"</c>,
 /// <c>Index = 2</c>.
 /// </summary>
-public readonly record struct JsonPathSegment(string Name, int? Index)
+public readonly record struct JsonPathSegment(string? Name, int? Index = null)
 {
     /// <summary>
     /// A null Name renders as empty, so an index-only segment shows as "[3]".

@@ -1,6 +1,5 @@
 using XmlAnonymizer.Configuration;
 using XmlAnonymizer.Core;
-using XmlAnonymizer.Processing;
 using XmlAnonymizer.Strategies;
 
 namespace XmlAnonymizer.Strategies;
