@@ -59,11 +59,12 @@ public sealed class ConfigurationTests : CliTestBase
         var malformed = Write("rotto.json", """{ "Anonymization": { "ExcludeNames": [ """);
         var badRegex = Write("regex.json", """{ "Anonymization": { "CustomNameRules": [ { "Category": "Email", "Patterns": [ "(" ] } ] } }""");
 
-        foreach (var args in new[]
-                 {
-                     ["--config", PathOf("manca.json")], ["--config", malformed], ["--config", badRegex],
-                     ["--default-action", "Cancella"], ["--add-path", "//Stato=Segreto"], new[] { "--add-path", "//Stato=FreeText:Boh" },
-                 })
+        string[][] cases =
+        [
+            ["--config", PathOf("manca.json")], ["--config", malformed], ["--config", badRegex],
+            ["--default-action", "Cancella"], ["--add-path", "//Stato=Segreto"], ["--add-path", "//Stato=FreeText:Boh"],
+        ];
+        foreach (var args in cases)
         {
             var result = Run([input, .. args]);
             Assert.Equal(2, result.Code);
