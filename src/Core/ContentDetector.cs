@@ -43,10 +43,10 @@ public sealed class ContentDetector
         Add("IpAddress", SensitiveCategory.IpAddress, @"\b(?:\d{1,3}\.){3}\d{1,3}\b", IsValidIpv4, enabledByDefault: false);
 
         // Telefono italiano: prefisso +39/0039 facoltativo, poi numero 3xx con separatori facoltativi; la
-        // convalida richiede un totale di cifre plausibile per un telefono (da 9 a 13), cosi' da escludere
+        // convalida richiede un totale di cifre plausibile per un telefono (da 9 a 14), cosi' da escludere
         // codici piu' lunghi. Disattivabile impostando "Phone": false.
         Add("Phone", SensitiveCategory.Phone,
-            @"(?:(?:\+|00)[ ]?39[ .\-]?)?\b3\d{2}[ .\-]?\d{3}[ .\-]?\d{3,4}\b",
+            @"(?:(?:\+|00)[ ]?39[ .\-]?|\b)3\d{2}[ .\-]?\d{3}[ .\-]?\d{3,4}\b",
             IsPlausiblePhone, enabledByDefault: true);
     }
 
@@ -63,7 +63,7 @@ public sealed class ContentDetector
     /// 45" has only 8 and fails.
     /// </summary>
     private static bool IsPlausiblePhone(string value) =>
-        value.Count(char.IsAsciiDigit) is >= 9 and <= 13;
+        value.Count(char.IsAsciiDigit) is >= 9 and <= 14;
 
     public IReadOnlyList<ContentDetection> Detect(string? text)
     {

@@ -108,7 +108,7 @@ public sealed class JsonAnonymizationEngine : IAnonymizationEngine
         // A document whose whole content is the literal null parses to a null root, which Save
         // writes back as "null".
         if (root != null)
-            Process(root, report);
+            root = Process(root, report);
 
         if (!dryRun && outputPath != null)
         {
@@ -151,7 +151,8 @@ public sealed class JsonAnonymizationEngine : IAnonymizationEngine
 
     // ------------------------------------------------------------------ walk ----
 
-    public void Process(JsonNode root, FileReport report)
+    /// <returns>The root, or the value that replaced it when the root itself is an anonymized value.</returns>
+    public JsonNode Process(JsonNode root, FileReport report)
     {
         if (Verbose)
             foreach (string p in _unsupportedPaths)
@@ -162,7 +163,9 @@ public sealed class JsonAnonymizationEngine : IAnonymizationEngine
             rule.Hits = 0;
 
         var removals = new List<Slot>();
-        Visit(root, new List<JsonPathSegment>(), inherited: null, default, report, removals);
+        // The root sits in a holder array, so a replaced root value has a slot to land in.
+        var holder = new JsonArray(root);
+        Visit(root, new List<JsonPathSegment>(), inherited: null, Slot.Of(holder, 0), report, removals);
         // Removals wait until the walk is over, so no object or array changes shape while it is
         // still being enumerated and the recorded indices stay valid.
         ApplyRemovals(removals);
@@ -170,6 +173,9 @@ public sealed class JsonAnonymizationEngine : IAnonymizationEngine
         if (Verbose)
             foreach (CompiledPathRule rule in _pathRules.Where(r => r.Hits == 0))
                 Console.Error.WriteLine("  [avviso] la regola '" + rule.Pattern.Original + "' non ha prodotto corrispondenze.");
+        root = holder[0]!;
+        holder.Clear();
+        return root;
     }
 
     /// <param name="inherited">Rule handed down from an <c>includeDescendants</c> path rule.</param>
@@ -187,7 +193,7 @@ public sealed class JsonAnonymizationEngine : IAnonymizationEngine
         // Singular forms of the key are tried only when the node is an array.
         RuleMatch? rule = Resolve(path, name, inherited, tryPlural: node is JsonArray);
 
-        // The path length check keeps the root, which has no parent slot to be removed from.
+        // The path length check keeps the root, which is never removed.
         if (rule?.Action == AnonymizationAction.RemoveNode && path.Count > 0)
         {
             // Not even the root can be removed: the output must still be a document.
@@ -526,7 +532,7 @@ public sealed class JsonAnonymizationEngine : IAnonymizationEngine
     }
 
     /// <summary>
-    /// The place a node lives in: an object property, an array slot or the root.
+    /// The place a node lives in: an object property or an array slot (the root's is a holder array).
     /// </summary>
     private readonly record struct Slot(JsonObject? Object, string? Property, JsonArray? Array, int Index)
     {

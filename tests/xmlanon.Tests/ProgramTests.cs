@@ -66,7 +66,7 @@ public sealed class ProgramTests : CliTestBase
     public void AnonymizesJsonFileWithPathRulesKeepingFormat()
     {
         var json = "{\r\n  \"cliente\": {\r\n    \"cognome\": \"Rossi\",\r\n    \"cellulari\": [\"3331234567\", \"3471234567\"],\r\n"
-            + "    \"telefono\": 3331234567,\r\n    \"diagnosi\": \"asma\",\r\n    \"eta\": 45\r\n  },\r\n"
+            + "    \"telefono\": 3331234567,\r\n    \"diagnosi\": \"asma\",\r\n    \"eta\": 45,\r\n    \"promemoria\": \"richiamare al +393401234567 o allo 00393471234568\"\r\n  },\r\n"
             + "  \"righe\": [ { \"descrizione\": \"Canone\" }, { \"descrizione\": \"Intervento\" } ],\r\n"
             + "  \"temporaneo\": { \"chiave\": \"valore\" }\r\n}";
         var input = Write("dati.json", json);
@@ -86,10 +86,17 @@ public sealed class ProgramTests : CliTestBase
         Assert.NotEqual(3331234567, client["telefono"]!.GetValue<long>());
         Assert.Equal("[REDACTED:HEALTH]", client["diagnosi"]!.GetValue<string>());
         Assert.Equal(45, client["eta"]!.GetValue<int>());
+        Assert.DoesNotContain("3401234567", text);
+        Assert.DoesNotContain("3471234568", text);
         var rows = JsonNode.Parse(text)!["righe"]!.AsArray();
         Assert.Equal("Canone", rows[0]!["descrizione"]!.GetValue<string>());
         Assert.Equal("[REDACTED:FREETEXT]", rows[1]!["descrizione"]!.GetValue<string>());
         Assert.DoesNotContain("temporaneo", text);
+
+        var bare = Write("radice.json", "\"RSSMRA80A01H501U\"");
+        Assert.Equal(0, Run(bare).Code);
+        var value = JsonNode.Parse(File.ReadAllText(PathOf("radice.anon.json")))!.GetValue<string>();
+        Assert.True(ItalianCodes.IsValidFiscalCode(value) && value != "RSSMRA80A01H501U");
     }
 
     [Fact]
