@@ -263,25 +263,25 @@ public static class SelfTest
     {
         Console.WriteLine("Traduzione dei path sul JSON");
 
-        Check("//cognome trova /cliente/cognome", Matches("//cognome", Am("cliente", "cognome")));
-        Check("path assoluto /cliente/cognome", Matches("/cliente/cognome", Am("cliente", "cognome")));
+        Check("//cognome trova /cliente/cognome", Matches("//cognome", Segments("cliente", "cognome")));
+        Check("path assoluto /cliente/cognome", Matches("/cliente/cognome", Segments("cliente", "cognome")));
         // A leading slash anchors the pattern at the root, so /cognome does not match cognome
         // nested under cliente.
-        Check("path assoluto non risale oltre la radice", !Matches("/cognome", Am("cliente", "cognome")));
-        Check("nome senza slash equivale a //nome", Matches("cognome", Am("cliente", "cognome")));
-        Check("wildcard di livello", Matches("/cliente/*/email", Am("cliente", "contatti", "email")));
+        Check("path assoluto non risale oltre la radice", !Matches("/cognome", Segments("cliente", "cognome")));
+        Check("nome senza slash equivale a //nome", Matches("cognome", Segments("cliente", "cognome")));
+        Check("wildcard di livello", Matches("/cliente/*/email", Segments("cliente", "contatti", "email")));
 
         // Trasparenza degli array: //righe/nota deve trovare le note di righe, non le sole righe[n] dirette.
-        Check("array trasparente: //righe/nota copre righe[0]", Matches("//righe/nota", Am("righe[0]", "nota")));
-        Check("indice esplicito righe[1]", Matches("//righe[1]/nota", Am("righe[1]", "nota")));
-        Check("indice esplicito non prende l'altro elemento", !Matches("//righe[1]/nota", Am("righe[0]", "nota")));
-        Check("righe[*] richiede un elemento di array", Matches("//righe[*]/nota", Am("righe[0]", "nota")));
+        Check("array trasparente: //righe/nota copre righe[0]", Matches("//righe/nota", Segments("righe[0]", "nota")));
+        Check("indice esplicito righe[1]", Matches("//righe[1]/nota", Segments("righe[1]", "nota")));
+        Check("indice esplicito non prende l'altro elemento", !Matches("//righe[1]/nota", Segments("righe[0]", "nota")));
+        Check("righe[*] richiede un elemento di array", Matches("//righe[*]/nota", Segments("righe[0]", "nota")));
 
         // Case and underscores are ignored when names are matched, so CodiceFiscale and
         // codice_fiscale are the same name here.
         Check("nome normalizzato: //CodiceFiscale trova codice_fiscale",
-            Matches("//CodiceFiscale", Am("cliente", "codice_fiscale")));
-        Check("@attr letto come proprieta'", Matches("//note/@autore", Am("note", "autore")));
+            Matches("//CodiceFiscale", Segments("cliente", "codice_fiscale")));
+        Check("@attr letto come proprieta'", Matches("//note/@autore", Segments("note", "autore")));
 
         // Supported = false segnala un'incongruenza fra formati senza inventare un risultato.
         var predicate = JsonPathPattern.Parse("//Riga[@tipo='PF']/Cognome");
@@ -471,7 +471,7 @@ public static class SelfTest
     /// </summary>
     private static string Visible(string text) => text.Replace("\r", "\\r", StringComparison.Ordinal).Replace("\n", "\\n", StringComparison.Ordinal);
 
-    internal static List<JsonPathSegment> Am(params string[] parts)
+    internal static List<JsonPathSegment> Segments(params string[] parts)
     {
         var segments = new List<JsonPathSegment>();
         foreach (string p in parts)
