@@ -77,7 +77,7 @@ public static class SelfTest
         Check("partita IVA errata rifiutata", !ItalianCodes.IsValidVatNumber("00743110158"));
         Check("IBAN IT60X0542811101000000123456", ItalianCodes.IsValidIban("IT60X0542811101000000123456"));
         // The argument is the 22-digit BBAN without its CIN, and the expected 'X' is the CIN found
-        // in the IBAN at 74.
+        // in the IBAN checked above.
         Check("CIN italiano", ItalianCodes.ItalianBbanCheckChar("0542811101000000123456") == 'X');
         // This differs from the valid IBAN only in the check digits, 60 becoming 61, so only the
         // mod-97 check can reject it.
@@ -203,12 +203,12 @@ public static class SelfTest
         Console.WriteLine("Prova end-to-end su XML");
         var settings = new AnonymizerSettings();
         settings.ExcludeNames.Add("MessageId");
-        // The rule targets the Riservato ancestor, but the check at 210 reads the child Diagnosi,
+        // The rule targets the Riservato ancestor, but the check below reads the child Diagnosi,
         // so a path rule also covers the text below the matched element.
         settings.IncludePaths.Add(new PathRule { Path = "//Riservato", Category = "Health" });
 
         var engine = new XmlAnonymizationEngine(settings, salt);
-        // PreserveWhitespace keeps the indentation text nodes; the check at 214 depends on them.
+        // PreserveWhitespace keeps the indentation text nodes; the indentation check depends on them.
         var document = XDocument.Parse("<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<Pratica id=\"ABC-123\">\r\n  <Cliente cf=\"RSSMRA80A01H501U\">\r\n    <Cognome>Rossi</Cognome>\r\n    <Nome>Mario</Nome>\r\n    <Email>mario.rossi@acme.it</Email>\r\n    <Indirizzo>Via Torino 15</Indirizzo>\r\n  </Cliente>\r\n  <MessageId>3f2a-99-technical</MessageId>\r\n  <Note><![CDATA[Contattare MRTMTT25D09F205Z al 3331234567]]></Note>\r\n  <Riservato>\r\n    <Diagnosi>diabete mellito</Diagnosi>\r\n  </Riservato>\r\n</Pratica>", LoadOptions.PreserveWhitespace);
 
         string Value(string name) => document.Descendants(name).First().Value;
@@ -305,7 +305,7 @@ public static class SelfTest
         // RemoveNode drops the whole property together with its object value, not just its
         // contents.
         settings.IncludePaths.Add(new PathRule { Path = "//temporaneo", Action = "RemoveNode" });
-        // Positions in path rules count from zero, as in the report paths: the check at 303
+        // Positions in path rules count from zero, as in the report paths: the array-index check
         // expects the second row, righe[1], to be redacted and the first to stay "Canone", unlike
         // XPath positions, which start at one.
         settings.IncludePaths.Add(new PathRule { Path = "//righe[1]/descrizione", Action = "Redact" });
