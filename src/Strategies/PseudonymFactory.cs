@@ -148,24 +148,24 @@ public sealed class PseudonymFactory
         }
 
         var checkDigits = ItalianCodes.IbanCheckDigits(country, bban);
-        var amendedIban = country + checkDigits + bban;
+        var iban = country + checkDigits + bban;
 
         // Preserve the input grouping (SWIFT groups of 4).
         if (original.Contains(' '))
         {
             var sb = new System.Text.StringBuilder();
-            for (var i = 0; i < amendedIban.Length; i++)
+            for (var i = 0; i < iban.Length; i++)
             {
                 if (i > 0 && i % 4 == 0)
                 {
                     sb.Append(' ');
                 }
-                sb.Append(amendedIban[i]);
+                sb.Append(iban[i]);
             }
             return sb.ToString();
         }
 
-        return amendedIban;
+        return iban;
     }
 
     private static string CreditCard(string original, DeterministicRng rng)
