@@ -525,7 +525,7 @@ public sealed class JsonAnonymizationEngine : IAnonymizationEngine
         string Source,
         bool Propagates);
 
-    /// <summary>A compiled path rule with its match counter (for <c>-Verbose</c>).</summary>
+    /// <summary>A compiled path rule with its match counter (for <c>--verbose</c>).</summary>
     private sealed record CompiledPathRule(JsonPathPattern Pattern, RuleMatch Match)
     {
         public int Hits { get; set; }
