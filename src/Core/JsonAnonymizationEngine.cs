@@ -141,8 +141,8 @@ public sealed class JsonAnonymizationEngine : IAnonymizationEngine
         string lineEnding = LineEndings.Detect(original);
         // The text is normalized to "\n" first, so "\r\n" never turns into "\r\r\n" in the next
         // step.
-        json = json.Replace("\r\n", "\n", StringComparison.Ordinal);
-        if (lineEnding == "\r\n") json = json.Replace("\n", lineEnding, StringComparison.Ordinal);
+        json = json.Replace(LineEndings.CrLf, LineEndings.Lf, StringComparison.Ordinal);
+        if (lineEnding == LineEndings.CrLf) json = json.Replace(LineEndings.Lf, lineEnding, StringComparison.Ordinal);
         // Preserve an absent trailing newline instead of silently adding one.
         if (original.EndsWith('\n')) json += lineEnding;
 
