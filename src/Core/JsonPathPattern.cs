@@ -111,7 +111,7 @@ public sealed class JsonPathPattern
     }
 
     /// <summary>
-    /// True se il percorso (radice comclusa: ogni segmento porta il proprio
+    /// True se il percorso (radice compresa: ogni segmento porta il proprio
     /// indice di array) e' coperto dal pattern.
     /// </summary>
     public bool Matches(IReadOnlyList<JsonPathSegment> segments) =>
