@@ -59,9 +59,9 @@ namespace XmlAnonymizer.Configuration
         /// <summary>Riporta i valori a una forma canonica prima di hashare.</summary>
         public bool NormalizeBeforeHashing { get; set; } = true;
 
-        /// <summary>Formato del token; {0} riceve categoria e hash, es. ANON-PersonName-9f3a12bc4d5e.</summary>
+        /// <summary>Formato del token; {0} riceve l'hash e {1} la categoria, es. ANON-9F3A12BC4D5E.</summary>
         public string TokenFormat { get; set; } = "ANON-{0}";
-        /// <summary>Formato della redazione; {0} riceve la categoria, es. [REDACTED:PersonName].</summary>
+        /// <summary>Formato della redazione; {0} riceve la categoria, es. [REDACTED:FULLNAME].</summary>
         public string RedactionFormat { get; set; } = "[REDACTED:{0}]";
         public char MaskCharacter { get; set; } = '*';
         public int PartialMaskKeepStart { get; set; } = 2;
@@ -110,7 +110,7 @@ namespace XmlAnonymizer.Configuration
         /// <summary>I numeri JSON sono trattati come stringhe (telefono, codice fiscale...).</summary>
         public bool ProcessJsonNumbers { get; set; } = true;
 
-        /// <summary>Unisce gli indici numerici nei percorsi JSON: items[0].x e items[1].x collassano.</summary>
+        /// <summary>Confronta i nomi dei percorsi JSON in forma normalizzata: CodiceFiscale e codice_fiscale coincidono.</summary>
         public bool JsonPathNormalizeNames { get; set; } = true;
 
         /// <summary>Singolarizza i nomi degli array: prestazioni -> prestazione, anomalie -> anomalia.</summary>
