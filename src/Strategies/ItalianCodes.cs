@@ -10,7 +10,7 @@ namespace XmlAnonymizer.Strategies;
 ///
 /// I codici di controllo vengono ricalcolati dopo l'offuscamento,
 /// così il risultato supera la validazione algoritmica di qualunque
-/// controparte trattale.
+/// controparte contrattuale.
 /// </summary>
 public static class ItalianCodes
 {
